@@ -16,7 +16,7 @@ namespace ZalveRix
     public static class Logger
     {
         private static readonly ReaderWriterLock locker = new ReaderWriterLock();
-        private static readonly string[] levelStrings = { "TRACE:     ", "DEBUG:     ", "INFO:      ", "WARNING:   ", "ERROR:     ", "FATAL:     " };
+        private static readonly string[] levelStrings = { "INFO:      ", "DEBUG:     ", "TRACE:     ", "WARNING:   ", "ERROR:     ", "FATAL:     " };
         private static readonly string[] categoryStrings = { "general    : ", "dashPipe   : ", "dataPipe   : ", "hubComm    : ", "upgrade    : " };
 
         public static void writeToLog(string message, LogCategory category = general, LogLevel level = trace)
@@ -43,6 +43,7 @@ namespace ZalveRix
 
         public static void traceIn(string callerClass = null, [CallerMemberName] string caller = null)
         {
+            writeToLog("In " + (callerClass == null ? "" : callerClass + " ") + caller);
         }
 
         /// <summary>
