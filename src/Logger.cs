@@ -24,9 +24,9 @@ namespace ZalveRix
 
             try
             {
-                // The lock wait is 10 ms; on timeout AcquireWriterLock throws, and the finally
-                // then calls ReleaseWriterLock without holding the lock, which throws again.
-                locker.AcquireWriterLock(10);
+                // Waits as long as the writer ahead needs, so the finally always releases a held
+                // lock and no message is lost.
+                locker.AcquireWriterLock(Timeout.Infinite);
                 string fullMessage = "[" + DateTime.Now.ToString("o") + "] ";
                 // The level and category enums index these arrays directly, so adding an enum
                 // value needs a matching string here.

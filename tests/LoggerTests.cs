@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace ZalveRix.Tests
@@ -37,6 +39,21 @@ namespace ZalveRix.Tests
             Assert.Contains("] TRACE:     general    : trace " + id + "\r\n", log);
             Assert.Contains("] DEBUG:     hubComm    : debug " + id + "\r\n", log);
             Assert.Contains("] TRACE:     general    : In Caller EachLineCarriesItsOwnLevelAndCategoryLabels\r\n", log);
+        }
+
+        [Fact]
+        public void ThreadsThatLogAtOnceAllGetTheirLinesWritten()
+        {
+            string id = Guid.NewGuid().ToString();
+
+            var threads = Enumerable.Range(0, 16).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 50; i++) Logger.writeToLog(id);
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+
+            Assert.Equal(16 * 50, Service.Count(id));
         }
     }
 }
