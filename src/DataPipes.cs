@@ -34,12 +34,15 @@ namespace ZalveRix
             pipes = new List<NamedPipeServerStream>();
             try
             {
-                // Attente d'une première connection
-                NamedPipeServerStream dataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
-                dataPipe.BeginWaitForConnection(HandleDataPipeConnection, dataPipe);
-                // The waiting instance is added to the list before it connects, so the list count
-                // includes it.
-                pipes.Add(dataPipe);
+                lock (pipes)
+                {
+                    // Attente d'une première connection
+                    NamedPipeServerStream dataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
+                    dataPipe.BeginWaitForConnection(HandleDataPipeConnection, dataPipe);
+                    // The waiting instance is added to the list before it connects, so the list count
+                    // includes it.
+                    pipes.Add(dataPipe);
+                }
             }
             catch (Exception ex)
             {
@@ -69,105 +72,113 @@ namespace ZalveRix
             Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
             Array.Copy(tempBuff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, tempBuff.Length);
 
-            // Counts connected clients only; the waiting instance is not included.
-            numOpenPipe++;
-
-            // pipes.Count includes the instance that just connected, so with 10 in the list no new
-            // waiting instance is created.
-            if (pipes.Count() < numMaxPipe)
+            // Held while the list and the count change or are walked, as another connection or the
+            // writer method may run at the same time on another thread.
+            lock (pipes)
             {
-                // Envoi "Nouvelle connexion" aux clients désormais actifs
-                foreach (NamedPipeServerStream _dataPipe in pipes.ToList())
+                // Counts connected clients only; the waiting instance is not included.
+                numOpenPipe++;
+
+                // pipes.Count includes the instance that just connected, so with 10 in the list no new
+                // waiting instance is created.
+                if (pipes.Count() < numMaxPipe)
                 {
+                    // Envoi "Nouvelle connexion" aux clients désormais actifs
+                    foreach (NamedPipeServerStream _dataPipe in pipes.ToList())
+                    {
+                        try
+                        {
+                            _dataPipe.Write(dataBuff, 0, dataBuff.Length);
+                        }
+                        catch
+                        {
+                            Logger.writeToLog("A client seems to be disconnected. Pipe closed", LogCategory.dataPipe, LogLevel.trace);
+                            _dataPipe.Dispose();
+                            pipes.Remove(_dataPipe);
+                            // Keeps the connected count in step with the removed pipe.
+                            numOpenPipe--;
+                        }
+                    }
+
                     try
                     {
-                        _dataPipe.Write(dataBuff, 0, dataBuff.Length);
+                        // On crée la dataPipe suivante
+                        NamedPipeServerStream newDataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
+                        newDataPipe.BeginWaitForConnection(HandleDataPipeConnection, newDataPipe);
+                        pipes.Add(newDataPipe);
+                        // The log total adds one for the new waiting instance.
+                        Logger.writeToLog((numOpenPipe + 1).ToString() + " dataPipes opened : " + (numOpenPipe).ToString() + " connected and 1 is waiting for a connection", LogCategory.dataPipe, LogLevel.trace);
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        Logger.writeToLog("A client seems to be disconnected. Pipe closed", LogCategory.dataPipe, LogLevel.trace);
-                        _dataPipe.Dispose();
-                        pipes.Remove(_dataPipe);
-                        // Keeps the connected count in step with the removed pipe.
-                        numOpenPipe--;
+                        Logger.writeToLog("Error during new dataPipe allocation. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.error);
                     }
                 }
-
-                try
+                else
                 {
-                    // On crée la dataPipe suivante
-                    NamedPipeServerStream newDataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
-                    newDataPipe.BeginWaitForConnection(HandleDataPipeConnection, newDataPipe);
-                    pipes.Add(newDataPipe);
-                    // The log total adds one for the new waiting instance.
-                    Logger.writeToLog((numOpenPipe + 1).ToString() + " dataPipes opened : " + (numOpenPipe).ToString() + " connected and 1 is waiting for a connection", LogCategory.dataPipe, LogLevel.trace);
+                    Logger.writeToLog("Maximum number of clients reached", LogCategory.dataPipe, LogLevel.warning);
                 }
-                catch (Exception ex)
-                {
-                    Logger.writeToLog("Error during new dataPipe allocation. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.error);
-                }
-            }
-            else
-            {
-                Logger.writeToLog("Maximum number of clients reached", LogCategory.dataPipe, LogLevel.warning);
             }
         }
 
         public void dataPipesWriter(byte[] buff)
         {
-            // Nothing is framed or written while no client is connected.
-            if (numOpenPipe > 0)
+            lock (pipes)
             {
-                try
+                // Nothing is framed or written while no client is connected.
+                if (numOpenPipe > 0)
                 {
-                    byte[] tempBuff2 = BitConverter.GetBytes(buff.Length);
-
-                    //Ajout de l'entête
-                    byte[] dataBuff = new byte[buffHeader.Length + tempBuff2.Length + buff.Length];
-                    Array.Copy(buffHeader, 0, dataBuff, 0, buffHeader.Length);
-                    Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
-                    Array.Copy(buff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, buff.Length);
-                    foreach (NamedPipeServerStream _dataPipe in pipes.ToList())
+                    try
                     {
-                        // Skips the waiting instance, which is in the list but not yet connected.
-                        if (_dataPipe.IsConnected)
+                        byte[] tempBuff2 = BitConverter.GetBytes(buff.Length);
+
+                        //Ajout de l'entête
+                        byte[] dataBuff = new byte[buffHeader.Length + tempBuff2.Length + buff.Length];
+                        Array.Copy(buffHeader, 0, dataBuff, 0, buffHeader.Length);
+                        Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
+                        Array.Copy(buff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, buff.Length);
+                        foreach (NamedPipeServerStream _dataPipe in pipes.ToList())
                         {
-                            try
+                            // Skips the waiting instance, which is in the list but not yet connected.
+                            if (_dataPipe.IsConnected)
                             {
-                                _dataPipe.Write(dataBuff, 0, dataBuff.Length);
-                            }
-                            catch
-                            {
-                                Logger.writeToLog("A client seems to be disconnected. Pipe closed", LogCategory.dataPipe, LogLevel.trace);
-                                _dataPipe.Dispose();
-                                pipes.Remove(_dataPipe);
-                                // At the limit no waiting instance exists, so a freed slot gets a
-                                // new one before the count drops.
-                                if (numOpenPipe == numMaxPipe)
+                                try
                                 {
-                                    try
-                                    {
-                                        NamedPipeServerStream newDataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
-                                        newDataPipe.BeginWaitForConnection(HandleDataPipeConnection, newDataPipe);
-                                        pipes.Add(newDataPipe);
-                                        Logger.writeToLog(numOpenPipe.ToString() + " dataPipes opened. " + (numOpenPipe - 1).ToString() + " connected and 1 is waiting for a connection", LogCategory.dataPipe, LogLevel.trace);
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        Logger.writeToLog("Error during new dataPipe allocation. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.error);
-                                    }
+                                    _dataPipe.Write(dataBuff, 0, dataBuff.Length);
                                 }
-                                // Decremented after the limit check so the check sees the count
-                                // from before this removal.
-                                numOpenPipe--;
+                                catch
+                                {
+                                    Logger.writeToLog("A client seems to be disconnected. Pipe closed", LogCategory.dataPipe, LogLevel.trace);
+                                    _dataPipe.Dispose();
+                                    pipes.Remove(_dataPipe);
+                                    // At the limit no waiting instance exists, so a freed slot gets a
+                                    // new one before the count drops.
+                                    if (numOpenPipe == numMaxPipe)
+                                    {
+                                        try
+                                        {
+                                            NamedPipeServerStream newDataPipe = new NamedPipeServerStream("mynamedpipe", PipeDirection.InOut, numMaxPipe, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 128, 128, ps);
+                                            newDataPipe.BeginWaitForConnection(HandleDataPipeConnection, newDataPipe);
+                                            pipes.Add(newDataPipe);
+                                            Logger.writeToLog(numOpenPipe.ToString() + " dataPipes opened. " + (numOpenPipe - 1).ToString() + " connected and 1 is waiting for a connection", LogCategory.dataPipe, LogLevel.trace);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            Logger.writeToLog("Error during new dataPipe allocation. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.error);
+                                        }
+                                    }
+                                    // Decremented after the limit check so the check sees the count
+                                    // from before this removal.
+                                    numOpenPipe--;
+                                }
                             }
                         }
-                    }
 
-                }
-                catch (Exception ex)
-                {
-                    Logger.writeToLog("Should not be there. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.warning);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.writeToLog("Should not be there. Exception message : " + ex.Message, LogCategory.dataPipe, LogLevel.warning);
+                    }
                 }
             }
 

@@ -19,17 +19,13 @@ namespace ZalveRix.Tests
         public void ASecondDataClientMakesBothClientsReceiveTheGreeting()
         {
             byte[] greeting = Service.Frame("Nouvelle connexion\n");
-            Socket first = null;
-            // The second client comes once the service has its next instance waiting.
-            Service.Logs("1 is waiting for a connection", () => first = Service.Connect("mynamedpipe"));
-            using (first)
+            // The second comes at once, while the service may still be handling the first.
+            using (var first = Service.Connect("mynamedpipe"))
+            using (var second = Service.Connect("mynamedpipe"))
             {
                 Assert.Equal(greeting, Service.Receive(first));
-                using (var second = Service.Connect("mynamedpipe"))
-                {
-                    Assert.Equal(greeting, Service.Receive(first));
-                    Assert.Equal(greeting, Service.Receive(second));
-                }
+                Assert.Equal(greeting, Service.Receive(first));
+                Assert.Equal(greeting, Service.Receive(second));
             }
         }
 
