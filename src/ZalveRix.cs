@@ -38,8 +38,8 @@ namespace ZalveRix
         /// </summary>
         private bool portFirstReading = true;
         /// <summary>
-        /// Serial port count from the previous event. Comparing it with the current count tells an
-        /// appearance from a disappearance.
+        /// Count of serial ports other than the tracked hubs, from the previous event. Comparing it
+        /// with the current count tells an appearance from a disappearance.
         /// </summary>
         private int hubUpgradeCount = 0;
         private int neovaUpgradeCount = 0;
@@ -128,7 +128,8 @@ namespace ZalveRix
                 Logger.writeToLog("Number of entries: " + ports.Count(), LogCategory.hub, LogLevel.debug);
 
                 //HACK : Neova sometimes connected to COM4 Hard-coded for the 1st demo
-                ports = new string[] { "COM4"};
+                // Only COM4 is taken as the hub, as listed, so that its removal is seen.
+                ports = ports.Where(p => p == "COM4");
                 // More ports than tracked entries means an arrival, fewer means a removal, and an
                 // equal count changes nothing here.
                 if (ports.Count() > bagues.Count())
@@ -190,6 +191,8 @@ namespace ZalveRix
                             // from the result.
                             mySerialPort.NewLine = "\r\r\r\r";
 
+                            // Removed first, as this one instance is opened again after each removal.
+                            mySerialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                             mySerialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
                             // The entry is added before Open, so it exists even if every open
                             // attempt fails and the removal branch can still find it.
@@ -285,13 +288,13 @@ namespace ZalveRix
                 }
             }
 
-            // Each of the next two blocks compares the total serial port count with its own stored
-            // count. With two or more ports it only logs, but it still stores the count, so a
-            // later drop to one is reported as a disappearance.
+            // Each of the next two blocks compares the count of serial ports that are not a tracked
+            // hub with its own stored count. With two or more ports it only logs, but it still
+            // stores the count, so a later drop to one is reported as a disappearance.
             Logger.writeToLog("About to fetch Win32_SerialPort Again", LogCategory.hub, LogLevel.debug);
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
             {
-                var ports = searcher.Get().Cast<ManagementBaseObject>().ToList().Select(p => p["DeviceID"].ToString());
+                var ports = searcher.Get().Cast<ManagementBaseObject>().ToList().Select(p => p["DeviceID"].ToString()).Where(p => !bagues.Exists(b => b.Name == p));
                 Logger.writeToLog("Number of entries: " + ports.Count(), LogCategory.hub, LogLevel.debug);
 
                 if (ports.Count() >= 2)
@@ -324,7 +327,7 @@ namespace ZalveRix
             // Manage all the hubs with ring upgrade firmware
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort"))
             {
-                var ports = searcher.Get().Cast<ManagementBaseObject>().ToList().Select(p => p["DeviceID"].ToString());
+                var ports = searcher.Get().Cast<ManagementBaseObject>().ToList().Select(p => p["DeviceID"].ToString()).Where(p => !bagues.Exists(b => b.Name == p));
 
                 if (ports.Count() >= 2)
                 {

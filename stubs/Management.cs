@@ -1,6 +1,7 @@
 // Stand-in for the parts of System.Management (WMI) that ZalveRix.cs calls, built only off
-// Windows: Mono has no WMI. Win32_SerialPort answers with this machine's USB serial devices
-// (/dev/ttyUSB*, /dev/ttyACM*), and Win32_DeviceChangeEvent fires when that set changes.
+// Windows: Mono has no WMI. Win32_SerialPort answers with the COM ports of the working folder
+// and this machine's USB serial devices (/dev/ttyUSB*, /dev/ttyACM*), and
+// Win32_DeviceChangeEvent fires when that set changes.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -63,10 +64,13 @@ namespace System.Management
             return m.Success ? m.Groups[1].Value : query;
         }
 
-        // Fixed ports (/dev/ttyS*) are left out: every machine has them.
+        // The COM ports of the working folder (a port named as on Windows, such as the hub's
+        // COM4 that stubs/start makes there) come first, then the USB serial devices. Fixed
+        // ports (/dev/ttyS*) are left out: every machine has them.
         internal static List<string> SerialDevices()
         {
-            return Directory.GetFiles("/dev", "ttyUSB*").Concat(Directory.GetFiles("/dev", "ttyACM*")).OrderBy(d => d).ToList();
+            return Directory.GetFiles(".", "COM*").Select(Path.GetFileName).OrderBy(d => d)
+                .Concat(Directory.GetFiles("/dev", "ttyUSB*").Concat(Directory.GetFiles("/dev", "ttyACM*")).OrderBy(d => d)).ToList();
         }
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
+using Mono.Unix;
 using Xunit;
 
 namespace ZalveRix.Tests
@@ -81,6 +83,38 @@ namespace ZalveRix.Tests
         static void Remove(params string[] devices)
         {
             Service.Logs("Hub in ring firmware upgrade mode disappeared", () => Array.ForEach(devices, File.Delete));
+        }
+
+        [Fact]
+        public void AnUnpluggedHubGetsPowerOffAndEachReturnReopensItsPort()
+        {
+            var hubPort = new UnixSymbolicLinkInfo("COM4");
+            string pty = hubPort.ContentsPath;
+            int readErrors = Service.Count("Error when reading serial port");
+            using (var data = Service.Connect("mynamedpipe"))
+            {
+                Assert.NotNull(Service.Receive(data));
+                for (int round = 0; round < 2; round++)
+                {
+                    try
+                    {
+                        hubPort.Delete();
+                        Assert.Equal(Service.Frame("jeannine\x06\0\0\0\x01"), Service.Receive(service.Control));
+                        // Lets the service end that event before the hub returns.
+                        Thread.Sleep(500);
+                    }
+                    finally
+                    {
+                        hubPort.CreateSymbolicLinkTo(pty);
+                    }
+                    Assert.Equal(Service.Frame("jeannine\x06\0\0\0\x00"), Service.Receive(service.Control));
+
+                    service.HubWrites("back " + round);
+                    Assert.Equal(Service.Frame("back " + round), Service.Receive(data));
+                }
+            }
+            // A handler subscribed twice would have been left waiting on the closed port.
+            Assert.Equal(readErrors, Service.Count("Error when reading serial port"));
         }
 
         [Fact]
