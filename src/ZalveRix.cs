@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 
 namespace ZalveRix
@@ -26,6 +27,7 @@ namespace ZalveRix
         readonly List<bague> bagues;
         DataPipes dataPipes;
         DashPipe dashPipe;
+        ManagementEventWatcher watcher;
         /// <summary>
         /// This one instance is handed to DashPipe in OnStart, so it is reconfigured in place on
         /// each open rather than replaced.
@@ -93,7 +95,7 @@ namespace ZalveRix
 
             // The query covers every device change, not only serial devices, so the handler below
             // must work out for itself whether anything relevant changed.
-            ManagementEventWatcher watcher = new ManagementEventWatcher();
+            watcher = new ManagementEventWatcher();
             WqlEventQuery query = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent");
             watcher.EventArrived += new EventArrivedEventHandler(watcher_EventArrived);
             watcher.Query = query;
@@ -108,13 +110,17 @@ namespace ZalveRix
 
         protected override void OnStop()
         {
+            watcher.Stop();
+            mySerialPort.Close();
             Logger.writeToLog("ZalveRix Stopped", LogCategory.general, LogLevel.trace);
         }
 
         /// <summary>
         /// Runs on WMI event threads and once from OnStart. It handles the tracked hub first, then
-        /// the two upgrade-mode counters, each from a fresh Win32_SerialPort query.
+        /// the two upgrade-mode counters, each from a fresh Win32_SerialPort query. Synchronized, so
+        /// an event that comes during another call waits for it to end.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void watcher_EventArrived(object sender, EventArrivedEventArgs args)
         {
             Logger.traceIn();
@@ -154,7 +160,7 @@ namespace ZalveRix
                             {
                                 //we don't write\send POWER_ON, there is already one Neova connected. So the number of connected
                                 //Neova must stay equale to 1. But we notify dash of present Neova
-                                string portNumber = Regex.Match(ports.First(), @"\d+").Value;
+                                string portNumber = Regex.Match(p, @"\d+").Value;
                                 string messageToSend = "";
                                 // The digits of the port name become one payload byte, so "COM4"
                                 // gives 4. A number above 255 makes byte.Parse throw
@@ -233,9 +239,9 @@ namespace ZalveRix
                                 }
                             }
 
-                            // Nothing is queued. A dash that connects later does not get this
-                            // notification from here.
-                            if(dashPipe.isConnected())
+                            // Sent only once the port is open. Nothing is queued. A dash that
+                            // connects later does not get this notification from here.
+                            if(b.portsConnected && dashPipe.isConnected())
                             {
                                 string messageToSend = "";
                                 messageMerger(ref messageToSend, 0x06u, POWER_ON);
@@ -389,6 +395,7 @@ namespace ZalveRix
                     catch (Exception ex)
                     {
                         Logger.writeToLog("Error when first reading the port. Exception message : " + ex.Message, LogCategory.hub, LogLevel.error);
+                        break;
                     }
                 }
                 portFirstReading = false;

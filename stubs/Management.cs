@@ -76,6 +76,8 @@ namespace System.Management
 
     public class ManagementEventWatcher
     {
+        volatile bool stopped;
+
         public WqlEventQuery Query { get; set; }
 
         public event EventArrivedEventHandler EventArrived;
@@ -88,11 +90,16 @@ namespace System.Management
             thread.Start(ManagementObjectSearcher.SerialDevices());
         }
 
-        // Compares the device set every 200 ms; nothing may escape this thread.
+        public void Stop()
+        {
+            stopped = true;
+        }
+
+        // Compares the device set every 200 ms until Stop; nothing may escape this thread.
         void Poll(object first)
         {
             var seen = (List<string>)first;
-            while (true)
+            while (!stopped)
             {
                 try
                 {
