@@ -28,9 +28,9 @@ namespace ZalveRix
             SecurityIdentifier usersid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             // The network configuration operators group is denied ReadPermissions; the owner gets
             // full control and built-in users read and write.
-            SecurityIdentifier networkUsersID = new SecurityIdentifier(WellKnownSidType.BuiltinNetworkConfigurationOperatorsSid, null);
+            SecurityIdentifier networkConfigOperatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinNetworkConfigurationOperatorsSid, null);
             ps.AddAccessRule(new PipeAccessRule(usersid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            ps.AddAccessRule(new PipeAccessRule(networkUsersID, PipeAccessRights.ReadPermissions, AccessControlType.Deny));
+            ps.AddAccessRule(new PipeAccessRule(networkConfigOperatorsSid, PipeAccessRights.ReadPermissions, AccessControlType.Deny));
             ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Owner, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             try
@@ -156,16 +156,16 @@ namespace ZalveRix
             if (dashPipe.IsConnected)
             {
                 //Traduction string vers tableau d'octet (avec conservation du codage des valeurs > 7F)
-                byte[] tempBuff = System.Text.Encoding.GetEncoding(28591).GetBytes(dataToSend);
+                byte[] payloadBuff = System.Text.Encoding.GetEncoding(28591).GetBytes(dataToSend);
                 // The length is written in machine byte order, little-endian on Windows; e.g. a
                 // 5-byte payload gives 05 00 00 00.
-                byte[] tempBuff2 = BitConverter.GetBytes(tempBuff.Length);
+                byte[] lengthBuff = BitConverter.GetBytes(payloadBuff.Length);
 
                 //Ajout de l'entête
-                byte[] dataBuff = new byte[buffHeader.Length + tempBuff2.Length + tempBuff.Length];
+                byte[] dataBuff = new byte[buffHeader.Length + lengthBuff.Length + payloadBuff.Length];
                 Array.Copy(buffHeader, 0, dataBuff, 0, buffHeader.Length);
-                Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
-                Array.Copy(tempBuff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, tempBuff.Length);
+                Array.Copy(lengthBuff, 0, dataBuff, buffHeader.Length, lengthBuff.Length);
+                Array.Copy(payloadBuff, 0, dataBuff, buffHeader.Length + lengthBuff.Length, payloadBuff.Length);
 
                 try
                 {

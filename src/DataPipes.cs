@@ -26,9 +26,9 @@ namespace ZalveRix
             ps = new PipeSecurity();
             SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
             SecurityIdentifier usersid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            SecurityIdentifier networkUsersID = new SecurityIdentifier(WellKnownSidType.BuiltinNetworkConfigurationOperatorsSid, null);
+            SecurityIdentifier networkConfigOperatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinNetworkConfigurationOperatorsSid, null);
             ps.AddAccessRule(new PipeAccessRule(usersid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            ps.AddAccessRule(new PipeAccessRule(networkUsersID, PipeAccessRights.ReadPermissions, AccessControlType.Deny));
+            ps.AddAccessRule(new PipeAccessRule(networkConfigOperatorsSid, PipeAccessRights.ReadPermissions, AccessControlType.Deny));
             ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Owner, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             pipes = new List<NamedPipeServerStream>();
@@ -59,18 +59,18 @@ namespace ZalveRix
             ((NamedPipeServerStream)iar.AsyncState).EndWaitForConnection(iar);
 
             // Préparation message
-            byte[] tempBuff = System.Text.Encoding.UTF8.GetBytes("Nouvelle connexion\n");
+            byte[] payloadBuff = System.Text.Encoding.UTF8.GetBytes("Nouvelle connexion\n");
 
 
             // Same framing as the control channel: marker, 4-byte length in machine order, then
             // payload.
-            byte[] tempBuff2 = BitConverter.GetBytes(tempBuff.Length);
+            byte[] lengthBuff = BitConverter.GetBytes(payloadBuff.Length);
 
             //Ajout de l'entête
-            byte[] dataBuff = new byte[buffHeader.Length + tempBuff2.Length + tempBuff.Length];
+            byte[] dataBuff = new byte[buffHeader.Length + lengthBuff.Length + payloadBuff.Length];
             Array.Copy(buffHeader, 0, dataBuff, 0, buffHeader.Length);
-            Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
-            Array.Copy(tempBuff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, tempBuff.Length);
+            Array.Copy(lengthBuff, 0, dataBuff, buffHeader.Length, lengthBuff.Length);
+            Array.Copy(payloadBuff, 0, dataBuff, buffHeader.Length + lengthBuff.Length, payloadBuff.Length);
 
             // Held while the list and the count change or are walked, as another connection or the
             // writer method may run at the same time on another thread.
@@ -130,13 +130,13 @@ namespace ZalveRix
                 {
                     try
                     {
-                        byte[] tempBuff2 = BitConverter.GetBytes(buff.Length);
+                        byte[] lengthBuff = BitConverter.GetBytes(buff.Length);
 
                         //Ajout de l'entête
-                        byte[] dataBuff = new byte[buffHeader.Length + tempBuff2.Length + buff.Length];
+                        byte[] dataBuff = new byte[buffHeader.Length + lengthBuff.Length + buff.Length];
                         Array.Copy(buffHeader, 0, dataBuff, 0, buffHeader.Length);
-                        Array.Copy(tempBuff2, 0, dataBuff, buffHeader.Length, tempBuff2.Length);
-                        Array.Copy(buff, 0, dataBuff, buffHeader.Length + tempBuff2.Length, buff.Length);
+                        Array.Copy(lengthBuff, 0, dataBuff, buffHeader.Length, lengthBuff.Length);
+                        Array.Copy(buff, 0, dataBuff, buffHeader.Length + lengthBuff.Length, buff.Length);
                         foreach (NamedPipeServerStream _dataPipe in pipes.ToList())
                         {
                             // Skips the waiting instance, which is in the list but not yet connected.

@@ -472,16 +472,16 @@ namespace ZalveRix
         void messageMerger(ref string mergedMessage, uint ctrl, byte hubPowerState, string stringToSend)
         {
             Logger.traceIn();
-            byte[] trigram = UTF8Encoding.UTF8.GetBytes("jeannine");
+            byte[] marker = UTF8Encoding.UTF8.GetBytes("jeannine");
             byte[] ctrlBin = BitConverter.GetBytes(ctrl);
             byte[] hubPowerState_binArray = { hubPowerState };
             byte[] payloadBin = UTF8Encoding.UTF8.GetBytes(stringToSend);
 
-            var mergeBin = new byte[trigram.Length + ctrlBin.Length + hubPowerState_binArray.Length + payloadBin.Length];
-            Array.Copy(trigram, 0, mergeBin, 0, trigram.Length);
-            Array.Copy(ctrlBin, 0, mergeBin, trigram.Length, ctrlBin.Length);
-            Array.Copy(hubPowerState_binArray, 0, mergeBin, trigram.Length + ctrlBin.Length, hubPowerState_binArray.Length);
-            Array.Copy(payloadBin, 0, mergeBin, trigram.Length + ctrlBin.Length + hubPowerState_binArray.Length, payloadBin.Length);
+            var mergeBin = new byte[marker.Length + ctrlBin.Length + hubPowerState_binArray.Length + payloadBin.Length];
+            Array.Copy(marker, 0, mergeBin, 0, marker.Length);
+            Array.Copy(ctrlBin, 0, mergeBin, marker.Length, ctrlBin.Length);
+            Array.Copy(hubPowerState_binArray, 0, mergeBin, marker.Length + ctrlBin.Length, hubPowerState_binArray.Length);
+            Array.Copy(payloadBin, 0, mergeBin, marker.Length + ctrlBin.Length + hubPowerState_binArray.Length, payloadBin.Length);
 
             mergedMessage = Encoding.GetEncoding(28591).GetString(mergeBin);    //upper ascii characters (>= 128). We avoid unicode, but there's no exception either, data is same characters are same as in mergeBin
         }
@@ -492,15 +492,15 @@ namespace ZalveRix
         void messageMerger(ref string mergedMessage, uint ctrl, byte hubPowerState, byte[] buffToSend)
         {
             Logger.traceIn();
-            byte[] trigram = UTF8Encoding.UTF8.GetBytes("jeannine");
+            byte[] marker = UTF8Encoding.UTF8.GetBytes("jeannine");
             byte[] ctrlBin = BitConverter.GetBytes(ctrl);
             byte[] hubPowerState_binArray = { hubPowerState };
 
-            var mergeBin = new byte[trigram.Length + ctrlBin.Length + hubPowerState_binArray.Length + buffToSend.Length];
-            Array.Copy(trigram, 0, mergeBin, 0, trigram.Length);
-            Array.Copy(ctrlBin, 0, mergeBin, trigram.Length, ctrlBin.Length);
-            Array.Copy(hubPowerState_binArray, 0, mergeBin, trigram.Length + ctrlBin.Length, hubPowerState_binArray.Length);
-            Array.Copy(buffToSend, 0, mergeBin, trigram.Length + ctrlBin.Length + hubPowerState_binArray.Length, buffToSend.Length);
+            var mergeBin = new byte[marker.Length + ctrlBin.Length + hubPowerState_binArray.Length + buffToSend.Length];
+            Array.Copy(marker, 0, mergeBin, 0, marker.Length);
+            Array.Copy(ctrlBin, 0, mergeBin, marker.Length, ctrlBin.Length);
+            Array.Copy(hubPowerState_binArray, 0, mergeBin, marker.Length + ctrlBin.Length, hubPowerState_binArray.Length);
+            Array.Copy(buffToSend, 0, mergeBin, marker.Length + ctrlBin.Length + hubPowerState_binArray.Length, buffToSend.Length);
 
             mergedMessage = Encoding.GetEncoding(28591).GetString(mergeBin);    //upper ascii characters (>= 128). We avoid unicode, but there's no exception either, data is same characters are same as in mergeBin
         }
@@ -512,14 +512,14 @@ namespace ZalveRix
         void messageMerger(ref string mergedMessage, uint ctrl, byte hubPowerState)
         {
             Logger.traceIn();
-            byte[] trigram = UTF8Encoding.UTF8.GetBytes("jeannine");
+            byte[] marker = UTF8Encoding.UTF8.GetBytes("jeannine");
             byte[] ctrlBin = BitConverter.GetBytes(ctrl);
             byte[] hubPowerState_binArray = { hubPowerState };
 
-            var mergeBin = new byte[trigram.Length + ctrlBin.Length + hubPowerState_binArray.Length];
-            Array.Copy(trigram, 0, mergeBin, 0, trigram.Length);
-            Array.Copy(ctrlBin, 0, mergeBin, trigram.Length, ctrlBin.Length);
-            Array.Copy(hubPowerState_binArray, 0, mergeBin, trigram.Length + ctrlBin.Length, hubPowerState_binArray.Length);
+            var mergeBin = new byte[marker.Length + ctrlBin.Length + hubPowerState_binArray.Length];
+            Array.Copy(marker, 0, mergeBin, 0, marker.Length);
+            Array.Copy(ctrlBin, 0, mergeBin, marker.Length, ctrlBin.Length);
+            Array.Copy(hubPowerState_binArray, 0, mergeBin, marker.Length + ctrlBin.Length, hubPowerState_binArray.Length);
 
             mergedMessage = Encoding.GetEncoding(28591).GetString(mergeBin);    //upper ascii characters (>= 128). We avoid unicode, but there's no exception either, data is same characters are same as in mergeBin
         }
