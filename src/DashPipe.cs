@@ -24,7 +24,6 @@ namespace ZalveRix
             mySerialPort = serialPort;
             // Security sur l'accès des Pipes
             ps = new PipeSecurity();
-            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
             SecurityIdentifier usersid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             // The network configuration operators group is denied ReadPermissions; the owner gets
             // full control and built-in users read and write.

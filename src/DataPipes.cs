@@ -24,7 +24,6 @@ namespace ZalveRix
             Logger.traceIn(this.ToString(), ".ctor");
             // Security sur l'accès des Pipes
             ps = new PipeSecurity();
-            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
             SecurityIdentifier usersid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             SecurityIdentifier networkConfigOperatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinNetworkConfigurationOperatorsSid, null);
             ps.AddAccessRule(new PipeAccessRule(usersid, PipeAccessRights.ReadWrite, AccessControlType.Allow));

@@ -32,8 +32,7 @@ namespace ZalveRix
         /// This one instance is handed to DashPipe in OnStart, so it is reconfigured in place on
         /// each open rather than replaced.
         /// </summary>
-        readonly
-        SerialPort mySerialPort;
+        readonly SerialPort mySerialPort;
         /// <summary>
         /// Set back to true on every successful open, so the first DataReceived after an open
         /// drains the buffer instead of reading a single line.
